@@ -1,0 +1,23 @@
+using System;
+using Microsoft.Extensions.Logging;
+
+namespace NorlaRio.Core.Logging;
+
+public static partial class CodeWriterLog
+{
+    /// <summary>
+    /// X16 prints the address as 16 zero-padded uppercase hex digits. Event ids 12 and 13 let log
+    /// filters select these messages.
+    /// </summary>
+    [LoggerMessage(
+        Level = LogLevel.Information,
+        Message = "Creating with target {Address:X16}, length={Length}",
+        EventId = 12)]
+    public static partial void CodeWriterCreated(this ILogger logger, UInt64 address, Int32 length);
+
+    [LoggerMessage(
+        Level = LogLevel.Debug,
+        Message = "Written byte {ByteValue} to {Position}/{Length} at {Address:X16}",
+        EventId = 13)]
+    public static partial void CodeWriterWriteByte(this ILogger logger, Byte byteValue, Int32 position, Int32 length, UInt64 address);
+}
