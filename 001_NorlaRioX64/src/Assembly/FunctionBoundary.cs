@@ -72,7 +72,7 @@ public static class FunctionBoundary
             }
 
             // In this mode only INT3 stops the scan; branch tracking and returns are ignored.
-            if (options.EndDetection == FunctionEndDetection.RetTerminator)
+            if (options.EndDetection == FunctionEndDetection.FirstInt3)
             {
                 if (instruction.Code == Code.Int3)
                 {

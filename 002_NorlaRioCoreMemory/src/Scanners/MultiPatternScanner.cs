@@ -59,7 +59,7 @@ public static class MultiPatternScanner
             region,
             new[] { pattern },
             cache,
-            allowParallelScan: false,
+            allowParallel: false,
             logger ?? NullLogger.Instance).Offsets[0];
     }
 
@@ -98,7 +98,7 @@ public static class MultiPatternScanner
             throw new ArgumentNullException(nameof(cache));
         }
 
-        AobCacheResolveResult resolved = AobCacheResolver.Resolve(
+        AobCacheResolution resolved = AobCacheResolver.Resolve(
             region,
             patterns,
             cache,

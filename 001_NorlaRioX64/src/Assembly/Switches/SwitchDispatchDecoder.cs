@@ -262,8 +262,8 @@ public static class SwitchDispatchDecoder
             tableOperandAddress,
             tableAddress,
             mappingAddress,
-            byteMapped ? SwitchTableLayout.ByteMappedRelative32 : SwitchTableLayout.Relative32,
-            signedEntries ? SwitchTableEntryEncoding.Signed : SwitchTableEntryEncoding.Unsigned,
+            byteMapped ? SwitchTableLayout.ByteMapped : SwitchTableLayout.Direct,
+            signedEntries ? SwitchTableEntryEncoding.SignedRelative32 : SwitchTableEntryEncoding.UnsignedRelative32,
             resolvedCases);
         return true;
     }

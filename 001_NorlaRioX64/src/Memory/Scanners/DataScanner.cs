@@ -117,9 +117,9 @@ public sealed class DataScanner {
         if (_cacheResolver == null) {
             rel = MultiPatternScanner.FindFirst(_region.Span, pattern);
         } else {
-            // Only one pattern is passed, so Offsets[0] is its result. With throwOnMiss false, the
-            // check below treats any negative offset as not found.
-            AobCacheResolution resolution = _cacheResolver.Resolve(new[] { pattern }, throwOnMiss: false);
+            // Only one pattern is passed, so Offsets[0] is its result; the check below treats any
+            // negative offset as not found.
+            AobCacheResolution resolution = _cacheResolver.Resolve(new[] { pattern }, allowParallel: false);
             rel = resolution.Offsets[0];
             // A count of 1 means the single requested pattern came from the cache.
             cacheHit = resolution.CacheHitCount == 1;
