@@ -77,7 +77,7 @@ public sealed class HookSession : IDisposable
         {
             // Only open transactions with registrations join the batch, so a second Commit does
             // not resubmit transactions it has already taken.
-            if (transaction.State is not TransactionState.Open || transaction.Descriptors.Count == 0)
+            if (transaction.State is not TransactionState.Building || transaction.Descriptors.Count == 0)
             {
                 continue;
             }
