@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Iced.Intel;
 using Microsoft.Extensions.Logging;
 using NorlaRio.Core.Memory;
@@ -81,6 +82,8 @@ public static class AssemblyUtil
         // The index is range-checked before GetOpKind is called with it, and a chosen operand must
         // be a memory operand.
         if (operand >= 0 && (operand >= i.OpCount || i.GetOpKind(operand) != OpKind.Memory)) return false;
+        // With -1 some operand must still be memory: mov eax, 5 has no address to give.
+        if (operand < 0 && !Enumerable.Range(0, i.OpCount).Any(n => i.GetOpKind(n) == OpKind.Memory)) return false;
         // A base or index register makes the address depend on runtime register values.
         // RIP-relative operands have RIP as base, so they are rejected here too.
         if (i.MemoryBase != Register.None || i.MemoryIndex != Register.None) return false;
