@@ -84,6 +84,12 @@ public class SwitchDispatchDecoderTests
         Assert.True(decoded.DefaultBlock.IsDefaultTarget);
         Assert.False(decoded.TryGetCase(8, out _));
         Assert.Throws<KeyNotFoundException>(() => decoded.GetCase(2));
+
+        // JAE instead of JA leaves one selector value less: cases 3..6.
+        Marshal.WriteByte((nint)image[function] + 6, 0x73);
+        SwitchDispatch aboveOrEqual = SwitchDispatchDecoder.Decode(image.Region, image[function]);
+        Assert.Equal((6L, 4), (aboveOrEqual.MaximumCaseValue, aboveOrEqual.CaseCount));
+        Assert.Equal(-1, select(7));
     }
 
     [Fact]

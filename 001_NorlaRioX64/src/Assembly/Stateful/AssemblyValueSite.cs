@@ -167,7 +167,16 @@ public abstract class AssemblyValueSite<T> : IAssemblyValueSite<T> where T : unm
     }
 
     /// <inheritdoc />
-    public void SetValue(T value) => SetOverride(AmbientOwner, value, reason: "SetValue");
+    public void SetValue(T value)
+    {
+        lock (_gate)
+        {
+            // The whole override layer is replaced, pushes included, by this one override.
+            _overrides.Clear();
+            _legacyStack.Clear();
+            SetOverride(AmbientOwner, value, reason: "SetValue");
+        }
+    }
 
     /// <inheritdoc />
     public bool ClearOverrides(object owner)
