@@ -104,6 +104,36 @@ namespace NorlaRio.X64.Extensions
             asm.add(rsp, totalSpace);
         }
 
+        /// <summary>
+        /// Adds instructions decoded elsewhere so that they still reach their original absolute
+        /// targets wherever the code is assembled. The BlockEncoder behind Assemble re-encodes
+        /// branches and RIP-relative operands at the new RIP; it widens a branch whose target is out
+        /// of reach (a short jcc to a near one, or to a jcc over a jump through a 64-bit slot), and
+        /// a branch to another instruction of the same block lands on its copy, as IPs are kept.
+        /// A RIP-relative operand it cannot carry past +/-2 GB, so lea r64 and the mov r64/r32 loads
+        /// are made absolute here; any other one out of reach makes Assemble throw.
+        /// </summary>
+        public static void AddInstructions(this Assembler asm, ReadOnlySpan<Instruction> instructions)
+        {
+            foreach (var instruction in instructions)
+            {
+                if (!instruction.IsIPRelativeMemoryOperand
+                    || instruction.Code is not (Code.Lea_r64_m or Code.Mov_r64_rm64 or Code.Mov_r32_rm32))
+                {
+                    asm.AddInstruction(instruction);
+                    continue;
+                }
+
+                var full = instruction.Op0Register.GetFullRegister();
+                // The first replacement keeps the IP, so a branch to the original lands on it.
+                var address = Instruction.Create(Code.Mov_r64_imm64, full, instruction.IPRelativeMemoryAddress);
+                address.IP = instruction.IP;
+                asm.AddInstruction(address);
+                if (instruction.Code != Code.Lea_r64_m)
+                    asm.AddInstruction(Instruction.Create(instruction.Code, instruction.Op0Register, new MemoryOperand(full)));
+            }
+        }
+
         public static Instruction[] CloneInstructionsWithoutIP(this ReadOnlySpan<Instruction> instructions)
         {
             if (instructions.IsEmpty) return Array.Empty<Instruction>();
