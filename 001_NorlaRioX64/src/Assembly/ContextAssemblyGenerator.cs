@@ -55,8 +55,9 @@ internal static class ContextAssemblyGenerator
         // The first integer argument goes in RCX on Windows and RDI elsewhere.
         AssemblerRegister64 ctxReg = NorlaRio.Core.Platform.PlatformInfo.IsWindows ? rcx : rdi;
 
-        if (redZone != 0) asm.sub(rsp, redZone);
-        asm.sub(rsp, ContextSize); // Allocate Context
+        // lea moves RSP without touching the flags, which are saved only further down.
+        if (redZone != 0) asm.lea(rsp, __[rsp - redZone]);
+        asm.lea(rsp, __[rsp - ContextSize]); // Allocate Context
 
         // RAX is saved first because it is the scratch register for everything below.
         asm.mov(__qword_ptr[rsp + Offset_Rax], rax); // RAX is always saved. Also gets used as a temporary.
@@ -142,6 +143,6 @@ internal static class ContextAssemblyGenerator
         if (regs.HasFlag(X64SmartCPUContextRegs.RAX)) asm.mov(rax, __qword_ptr[rsp + Offset_Rax]);
 
         // Free allocated context and restore original RSP
-        asm.add(rsp, ContextSize + redZone);
+        asm.lea(rsp, __[rsp + (ContextSize + redZone)]);
     }
 }
