@@ -252,11 +252,11 @@ public sealed partial class X64JmpTargetPatch : IDisposable
         }
 
         // A near jump needs five bytes, so the three bytes after the short jump must be INT3 or
-        // NOP padding before they can be overwritten.
-        byte* trailing = (byte*)(_jumpAddress + ShortJumpSize);
+        // NOP padding before they can be overwritten. They are read from the snapshot, as an
+        // earlier promotion has overwritten them in place.
         for (int i = 0; i < NearJumpSize - ShortJumpSize; i++)
         {
-            if (trailing[i] is not (0xCC or 0x90))
+            if (_originalBytes[ShortJumpSize + i] is not (0xCC or 0x90))
             {
                 throw new InvalidOperationException(
                     $"Cannot promote the short jump at 0x{_jumpAddress:X16}: " +
