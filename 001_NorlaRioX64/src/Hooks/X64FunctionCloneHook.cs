@@ -21,9 +21,6 @@ namespace NorlaRio.X64.Hooks;
 /// </summary>
 public sealed class X64FunctionCloneHook : IHook, IDisposable
 {
-    private const int AbsoluteJumpSize = 14;
-    private const int NearJumpSize = 5;
-
     private readonly ulong _address;
     private readonly IEnumerable<FunctionClonePatch> _patches;
     private readonly ILogger _logger;
@@ -108,7 +105,7 @@ public sealed class X64FunctionCloneHook : IHook, IDisposable
         }
         _logger.CloneStubWritten(Name, length);
 
-        _originalBytes = new byte[function.ByteLength >= AbsoluteJumpSize ? AbsoluteJumpSize : NearJumpSize];
+        _originalBytes = new byte[function.ByteLength >= X64InlineHook.AbsoluteJumpSize ? X64InlineHook.AbsoluteJumpSize : X64InlineHook.NearJumpSize];
         Marshal.Copy((IntPtr)(long)_address, _originalBytes, 0, _originalBytes.Length);
     }
 
@@ -122,7 +119,7 @@ public sealed class X64FunctionCloneHook : IHook, IDisposable
 
         try
         {
-            CodePatch.Write(_address, X64InlineHook.BuildJump(_address, (ulong)_clone, _originalBytes.Length == AbsoluteJumpSize, _originalBytes.Length));
+            CodePatch.Write(_address, X64InlineHook.BuildJump(_address, (ulong)_clone, _originalBytes.Length == X64InlineHook.AbsoluteJumpSize, _originalBytes.Length));
         }
         catch
         {

@@ -22,8 +22,8 @@ namespace NorlaRio.X64.Hooks;
 /// </remarks>
 public sealed class X64InlineHook : IHook, IDisposable
 {
-    private const int AbsoluteJumpSize = 14;
-    private const int NearJumpSize = 5;
+    internal const int AbsoluteJumpSize = 14;
+    internal const int NearJumpSize = 5;
     private const byte Nop = 0x90;
 
     private readonly ulong _address;
