@@ -17,6 +17,8 @@ namespace NorlaRio.Core.Memory
         /// </summary>
         public MmapMemoryManager(ulong poolSize, ILogger? logger)
         {
+            // A pool that fails to map must not be finalized: Dispose would unmap what it never got.
+            GC.SuppressFinalize(this);
             if (poolSize == 0)
                 throw new ArgumentOutOfRangeException(nameof(poolSize));
 
@@ -34,6 +36,7 @@ namespace NorlaRio.Core.Memory
 
             _memoryBlocks = new LinkedList<MemoryBlock>();
             _memoryBlocks.AddFirst(new MemoryBlock(_baseAddress, _totalSize));
+            GC.ReRegisterForFinalize(this);
             _logger.LogDebug("Mapped pool at 0x{Address:X16}, {Size} bytes.", (ulong)_baseAddress, _totalSize);
         }
 
