@@ -17,7 +17,7 @@ public class X64AssemblyPatchTests
     });
 
     [Fact]
-    public void Patch_replaces_the_bytes_in_place_until_disabled()
+    public void Patch_ReplacesTheBytesInPlaceUntilDisabled()
     {
         using var function = AddTen();
         var f = function.GetDelegate<Fn1>();
@@ -39,7 +39,7 @@ public class X64AssemblyPatchTests
     }
 
     [Fact]
-    public void Code_longer_than_maxByteCount_is_refused()
+    public void Generate_RefusesCodeLongerThanMaxByteCount()
     {
         using var function = AddTen();
         using var patch = new X64AssemblyPatch((ulong)function.Address, 7, NullLogger.Instance, "long");

@@ -30,7 +30,7 @@ public unsafe class X64ContextHookTests
     });
 
     [Fact]
-    public void HookContext_callback_reads_the_arguments_and_sets_a_register_the_function_uses()
+    public void HookContext_CallbackReadsTheArgumentsAndSetsARegisterTheFunctionUses()
     {
         using var function = ContextFunction();
         var f = function.GetDelegate<Fn2>();
@@ -53,7 +53,7 @@ public unsafe class X64ContextHookTests
     [InlineData(OverwrittenInstructionPlacement.AfterCallback, X64SmartCPUContextRegs.All, 2, -1)]
     [InlineData(OverwrittenInstructionPlacement.BeforeCallback, X64SmartCPUContextRegs.All, 1, 9)]
     [InlineData(OverwrittenInstructionPlacement.AfterCallback, X64SmartCPUContextRegs.All & ~X64SmartCPUContextRegs.RBX, 1, 9)]
-    public void Placement_and_registers_decide_what_the_callback_reads_and_what_is_restored(
+    public void PlacementAndRegisters_DecideWhatTheCallbackReadsAndWhatIsRestored(
         OverwrittenInstructionPlacement placement, X64SmartCPUContextRegs registers, long a, long expected)
     {
         using var function = ContextFunction();
@@ -79,7 +79,7 @@ public unsafe class X64ContextHookTests
     [InlineData(CallbackErrorMode.Ignore, false, 9)]
     [InlineData(CallbackErrorMode.Recover, false, 41)]
     [InlineData(CallbackErrorMode.Recover, true, 41)]
-    public void A_throwing_callback_is_caught_and_Recover_runs_the_recovery_action(CallbackErrorMode mode, bool recoveryThrows, long expected)
+    public void Guard_CatchesAThrowingCallbackAndRecoverRunsTheRecoveryAction(CallbackErrorMode mode, bool recoveryThrows, long expected)
     {
         using var function = ContextFunction();
         var f = function.GetDelegate<Fn2>();
@@ -106,7 +106,7 @@ public unsafe class X64ContextHookTests
     /// where it is decided: the callback is handed over without a wrapper.
     /// </summary>
     [Fact]
-    public void Throw_mode_hands_the_callback_over_unwrapped()
+    public void Guard_InThrowModeHandsTheCallbackOverUnwrapped()
     {
         ContextHookDelegate callback = _ => { };
         var options = ContextHookOptions.Default with { ErrorMode = CallbackErrorMode.Throw };

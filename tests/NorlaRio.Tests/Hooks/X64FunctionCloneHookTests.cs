@@ -47,7 +47,7 @@ public class X64FunctionCloneHookTests
     [InlineData(Mnemonic.Add, 1, true, true, 6)]
     [InlineData(Mnemonic.Jne, 0, false, true, 9)]
     [InlineData(Mnemonic.Jne, 0, false, false, 6)]
-    public void Patched_clone_changes_the_result_until_disabled(Mnemonic site, int addend, bool suppress, bool preserveFlags, long expected)
+    public void Compile_PatchedCloneChangesTheResultUntilDisabled(Mnemonic site, int addend, bool suppress, bool preserveFlags, long expected)
     {
         using var function = LoopFunction();
         var f = function.GetDelegate<Fn1>();
@@ -69,7 +69,7 @@ public class X64FunctionCloneHookTests
     }
 
     [Fact]
-    public void A_function_shorter_than_14_bytes_is_entered_through_E9()
+    public void Enable_EntersAFunctionShorterThan14BytesThroughE9()
     {
         using var function = ExecutableFunction.Create(asm =>
         {

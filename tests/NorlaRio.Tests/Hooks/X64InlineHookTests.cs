@@ -47,7 +47,7 @@ public class X64InlineHookTests
     [Theory]
     [InlineData(5, 0xE9)]
     [InlineData(14, 0xFF)]
-    public void Hook_changes_the_result_until_disabled_or_disposed(int hookSize, byte jumpOpcode)
+    public void Hook_ChangesTheResultUntilDisabledOrDisposed(int hookSize, byte jumpOpcode)
     {
         using var function = CompareFunction();
         var f = function.GetDelegate<Fn2>();
@@ -95,7 +95,7 @@ public class X64InlineHookTests
     private const int FarAddOffset = 19;
 
     [Fact]
-    public void Copied_loads_and_branches_reach_their_targets_from_a_stub_out_of_rel32_reach()
+    public void CopiedInstructions_ReachTheirTargetsFromAStubOutOfRel32Reach()
     {
         ulong page = FarFunction(0x100_0000_0000);
         try
@@ -114,7 +114,7 @@ public class X64InlineHookTests
     }
 
     [Fact]
-    public void What_cannot_reach_is_refused()
+    public void GenerateAndEnable_RefuseWhatCannotReach()
     {
         ulong page = FarFunction(0x101_0000_0000);
         try

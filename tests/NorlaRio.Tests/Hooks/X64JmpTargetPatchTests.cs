@@ -35,7 +35,7 @@ public class X64JmpTargetPatchTests
     [InlineData(JmpEncoding.NearRelative)]
     [InlineData(JmpEncoding.ShortRelative)]
     [InlineData(JmpEncoding.IndirectAbsolute)]
-    public void Apply_retargets_the_jump_and_the_trampoline_still_reaches_the_old_target(JmpEncoding encoding)
+    public void Apply_RetargetsTheJumpAndTheTrampolineStillReachesTheOldTarget(JmpEncoding encoding)
     {
         nint block = JumpBlock();
         try
@@ -70,7 +70,7 @@ public class X64JmpTargetPatchTests
     }
 
     [Fact]
-    public void A_jump_that_cannot_be_written_is_refused()
+    public void Apply_RefusesAJumpThatCannotBeWritten()
     {
         // A short jump followed by code (mov rax, rdi), not padding.
         nint block = JumpBlock();

@@ -10,50 +10,56 @@ using NorlaRio.Core.Memory.Scanners;
 using NorlaRio.X64.Extensions;
 using NorlaRio.X64.Hooks;
 using NorlaRio.X64.Hooks.Transaction;
+using NorlaRio.Tests.Hooks;
+using NorlaRio.Tests.X64;
 using static Iced.Intel.AssemblerRegisters;
 
 namespace NorlaRio.Tests.Transactions;
 
 /// <summary>
-/// Functions "long f(long a, long b) => a + b", each behind its own marker constant, laid out in
-/// one pool block that a ScanRegion covers.
+/// Functions "long f(long a, long b) => a + b", each behind its own marker constant, and a caller
+/// of function 1, assembled into one image that a ScanRegion covers.
 /// </summary>
 public sealed unsafe class TransactionTests : IDisposable
 {
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate long Binary(long a, long b);
+    private const int Caller = 5;
 
-    private readonly nint _block = MmapMemoryManager.Instance.Allocate(0x400);
-    private readonly ScanRegion _region;
+    private readonly Label[] _functions = new Label[6];
+    private readonly CodeImage _image;
 
     public TransactionTests()
     {
-        new Span<byte>((void*)_block, 0x400).Fill(0xCC);
-        _region = ScanRegion.FromPointer(_block, 0x400);
-        for (int slot = 0; slot < 5; slot++)
-            Emit(slot, asm => { asm.mov(r11, Marker(slot)); asm.mov(rax, rdi); asm.add(rax, rsi); asm.ret(); });
-        // Slot 6 calls slot 1: mov r11, marker; sub rsp, 8; call f1; add rsp, 8; ret.
-        Emit(6, asm => { asm.mov(r11, Marker(6)); asm.sub(rsp, 8); asm.call(Address(1)); asm.add(rsp, 8); asm.ret(); });
+        var asm = new Assembler(64);
+        for (int slot = 0; slot < Caller; slot++)
+        {
+            _functions[slot] = asm.Mark();
+            asm.mov(r11, Marker(slot));
+            asm.mov(rax, rdi);
+            asm.add(rax, rsi);
+            asm.ret();
+        }
+
+        // mov r11, marker; sub rsp, 8; call f1; add rsp, 8; ret: the CALL sits 14 bytes into the match.
+        _functions[Caller] = asm.Mark();
+        asm.mov(r11, Marker(Caller));
+        asm.sub(rsp, 8);
+        asm.call(_functions[1]);
+        asm.add(rsp, 8);
+        asm.ret();
+        _image = new CodeImage(asm);
     }
 
-    public void Dispose() => MmapMemoryManager.Instance.Free(_block);
+    public void Dispose() => _image.Dispose();
 
     private static ulong Marker(int slot) => 0x5A5A5A5A00000000UL | (uint)(0x10203040 + slot);
 
     private static string Pattern(int slot) => string.Join(' ', new byte[] { 0x49, 0xBB }.Concat(BitConverter.GetBytes(Marker(slot))).Select(b => b.ToString("X2")));
 
-    private ulong Address(int slot) => (ulong)_block + (ulong)(slot * 0x40);
+    private ulong Address(int slot) => _image[_functions[slot]];
 
-    private Binary Function(int slot) => Marshal.GetDelegateForFunctionPointer<Binary>((nint)Address(slot));
+    private Fn2 Function(int slot) => _image.Function<Fn2>(_functions[slot]);
 
-    private void Emit(int slot, Action<Assembler> build)
-    {
-        var asm = new Assembler(64);
-        build(asm);
-        asm.Assemble(new RawMemoryCodeWriter((byte*)Address(slot), 0x40), Address(slot));
-    }
-
-    private HookTransaction Begin(HookTransactionOptions? options = null) => new(_region, null, options ?? HookTransactionOptions.Default, "test");
+    private HookTransaction Begin(HookTransactionOptions? options = null) => new(_image.Region, null, options ?? HookTransactionOptions.Default, "test");
 
     /// <summary>The inline generator adds 100 to the first argument, then runs what it overwrote.</summary>
     private static void AddHundred(Assembler asm, ReadOnlySpan<Instruction> instructions, ulong returnAddress)
@@ -69,15 +75,15 @@ public sealed unsafe class TransactionTests : IDisposable
     };
 
     [Fact]
-    public void Commit_installs_each_kind_against_each_target_kind_and_dispose_removes_them()
+    public void Commit_InstallsEachKindAgainstEachTargetKindAndDisposeRemovesThem()
     {
         var transaction = Begin();
         var inline = transaction.Inline("inline", HookTarget.Pattern(Pattern(0)), AddHundred);
-        var context = transaction.ContextHook("context", HookTarget.RelativeCall(Pattern(6), 14), ctx => ctx.Pointer->RSI = 7);
+        var context = transaction.ContextHook("context", HookTarget.RelativeCall(Pattern(Caller), 14), ctx => ctx.Pointer->RSI = 7);
         var clone = transaction.CloneHook("clone", HookTarget.Absolute(Address(2)), new[] { SubtractInsteadOfAdd });
-        var patch = transaction.AssemblyPatch("patch", HookTarget.ModuleOffset(3 * 0x40 + 13), (asm, _) => asm.sub(rax, rsi), 3);
-        DetourHandle<Binary>? detour = null;
-        detour = transaction.Detour<Binary>("detour", HookTarget.Pattern(Pattern(4)), (a, b) => detour!.Hook.Original(a, b) * 10);
+        var patch = transaction.AssemblyPatch("patch", HookTarget.ModuleOffset(Address(3) - _image.Address + 13), (asm, _) => asm.sub(rax, rsi), 3);
+        DetourHandle<Fn2>? detour = null;
+        detour = transaction.Detour<Fn2>("detour", HookTarget.Pattern(Pattern(4)), (a, b) => detour!.Hook.Original(a, b) * 10);
 
         var result = transaction.Commit();
 
@@ -102,7 +108,7 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void Dispose_leaves_hooks_when_the_transaction_does_not_own_them()
+    public void Dispose_LeavesHooksWhenTheTransactionDoesNotOwnThem()
     {
         var transaction = Begin(HookTransactionOptions.Default with { OwnsHooks = false });
         var inline = transaction.Inline("inline", HookTarget.Pattern(Pattern(0)), AddHundred);
@@ -115,12 +121,12 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void Detour_calls_through_original_disables_and_goes_through_the_intermediary()
+    public void Detour_CallsThroughOriginalDisablesAndGoesThroughTheIntermediary()
     {
         var factory = new CountingIntermediary();
         using var transaction = Begin();
-        DetourHandle<Binary>? detour = null;
-        detour = transaction.Detour<Binary>("detour", HookTarget.Absolute(Address(0)), (a, b) => detour!.Hook.Original(a, b) + 1000, factory);
+        DetourHandle<Fn2>? detour = null;
+        detour = transaction.Detour<Fn2>("detour", HookTarget.Absolute(Address(0)), (a, b) => detour!.Hook.Original(a, b) + 1000, factory);
         transaction.Commit();
 
         Assert.Equal(1003, Function(0)(1, 2));
@@ -134,14 +140,14 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void ThrowOnAccess_commits_the_rest_and_rejected_handles_throw()
+    public void ThrowOnAccess_CommitsTheRestAndRejectedHandlesThrow()
     {
         using var transaction = Begin(HookTransactionOptions.Default with { Backend = new RefusingBackend() });
         var good = transaction.Inline("good", HookTarget.Pattern(Pattern(0)), AddHundred);
         var missing = transaction.Inline("missing", HookTarget.Pattern("DE AD BE EF 01 02 03"), AddHundred);
         var notACall = transaction.Inline("notACall", HookTarget.RelativeCall(Pattern(1), 10), AddHundred);
         var tooLarge = transaction.AssemblyPatch("tooLarge", HookTarget.Absolute(Address(2)), (asm, _) => asm.sub(rax, rsi), 1);
-        var refused = transaction.Detour<Binary>("refused", HookTarget.Absolute(Address(3)), (a, b) => 0);
+        var refused = transaction.Detour<Fn2>("refused", HookTarget.Absolute(Address(3)), (a, b) => 0);
 
         var result = transaction.Commit();
 
@@ -161,11 +167,11 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void Atomic_failure_throws_and_disables_the_hooks_already_installed()
+    public void Atomic_AFailureThrowsAndDisablesTheHooksAlreadyInstalled()
     {
         using var transaction = Begin(HookTransactionOptions.Default with { FailureMode = TransactionFailureMode.Atomic, Backend = new RefusingBackend() });
         var good = transaction.Inline("good", HookTarget.Pattern(Pattern(0)), AddHundred);
-        transaction.Detour<Binary>("refused", HookTarget.Absolute(Address(1)), (a, b) => 0);
+        transaction.Detour<Fn2>("refused", HookTarget.Absolute(Address(1)), (a, b) => 0);
 
         var error = Assert.Throws<HookTransactionException>(() => transaction.Commit());
 
@@ -176,7 +182,7 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void InstallOnCommit_false_prepares_hooks_that_are_enabled_later()
+    public void InstallOnCommit_FalsePreparesHooksThatAreEnabledLater()
     {
         using var transaction = Begin(HookTransactionOptions.Default with { InstallOnCommit = false });
         var inline = transaction.Inline("inline", HookTarget.Pattern(Pattern(0)), AddHundred);
@@ -188,13 +194,13 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void A_second_session_resolves_from_the_aob_cache_file()
+    public void AobCache_ASecondSessionResolvesFromTheFile()
     {
         var path = Path.Combine(Path.GetTempPath(), $"norlario-{Guid.NewGuid():N}.json");
         var options = HookTransactionOptions.Default with { AobCache = new AobCacheOptions(path) };
         try
         {
-            using (var first = new HookSession(_region, null, options))
+            using (var first = new HookSession(_image.Region, null, options))
             {
                 first.BeginTransaction().Inline("inline", HookTarget.Pattern(Pattern(0)), AddHundred);
                 first.Commit();
@@ -203,7 +209,7 @@ public sealed unsafe class TransactionTests : IDisposable
             Assert.True(File.Exists(path));
             // The marker is gone, so only the cache can place the hook.
             CodePatch.Write(Address(0) + 2, new byte[] { 0, 0 });
-            using var second = new HookSession(_region, null, options with { AobCache = new AobCacheOptions(path) });
+            using var second = new HookSession(_image.Region, null, options with { AobCache = new AobCacheOptions(path) });
             var inline = second.BeginTransaction().Inline("inline", HookTarget.Pattern(Pattern(0)), AddHundred);
             second.Commit();
 
@@ -217,9 +223,9 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void Session_commits_transactions_as_one_batch_and_undoes_them()
+    public void Session_CommitsTransactionsAsOneBatchAndUndoesThem()
     {
-        var session = new HookSession(_region);
+        var session = new HookSession(_image.Region);
         session.BeginTransaction("a").Inline("a", HookTarget.Pattern(Pattern(0)), AddHundred);
         session.BeginTransaction("b").CloneHook("b", HookTarget.Pattern(Pattern(1)), new[] { SubtractInsteadOfAdd });
 
@@ -242,7 +248,7 @@ public sealed unsafe class TransactionTests : IDisposable
     }
 
     [Fact]
-    public void Export_target_resolves_through_the_module_handle()
+    public void ExportTarget_ResolvesThroughTheModuleHandle()
     {
         var libc = NativeLibrary.Load("libc.so.6");
         using var transaction = Begin(HookTransactionOptions.Default with { InstallOnCommit = false });
