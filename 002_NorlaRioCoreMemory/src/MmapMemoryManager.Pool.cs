@@ -48,7 +48,8 @@ namespace NorlaRio.Core.Memory
             if (size == 0)
                 throw new ArgumentOutOfRangeException(nameof(size));
 
-            ulong needed = (size + Alignment - 1) & ~(Alignment - 1);
+            // A size that wraps to a small number when rounded up stays its own size, which no block holds.
+            ulong needed = Math.Max(size, (size + Alignment - 1) & ~(Alignment - 1));
             lock (_lock)
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);

@@ -58,6 +58,13 @@ public class MmapMemoryManagerTests
     }
 
     [Fact]
+    public void Allocate_RefusesASizeThatWrapsWhenRoundedUp()
+    {
+        using var pool = new MmapMemoryManager(PageSize, null);
+        Assert.Throws<OutOfMemoryException>(() => pool.Allocate(ulong.MaxValue));
+    }
+
+    [Fact]
     public void Dispose_UnmapsThePool()
     {
         var pool = new MmapMemoryManager(3 * PageSize, null);

@@ -79,7 +79,7 @@ public unsafe class X64ContextHookTests
     [InlineData(CallbackErrorMode.Ignore, false, 9)]
     [InlineData(CallbackErrorMode.Recover, false, 41)]
     [InlineData(CallbackErrorMode.Recover, true, 41)]
-    public void Guard_CatchesAThrowingCallbackAndRecoverRunsTheRecoveryAction(CallbackErrorMode mode, bool recoveryThrows, long expected)
+    public void Guard_UndoesWhatAThrowingCallbackWroteAndRecoverRunsTheRecoveryAction(CallbackErrorMode mode, bool recoveryThrows, long expected)
     {
         using var function = ContextFunction();
         var f = function.GetDelegate<Fn2>();
@@ -95,7 +95,11 @@ public unsafe class X64ContextHookTests
                     throw new InvalidOperationException("recovery");
             },
         };
-        using var hook = X64ContextHook.HookContext((ulong)function.Address + HookOffset, _ => throw new InvalidOperationException("callback"), options);
+        using var hook = X64ContextHook.HookContext((ulong)function.Address + HookOffset, context =>
+        {
+            context.Pointer->RDI = 100;
+            throw new InvalidOperationException("callback");
+        }, options);
 
         Assert.Equal(expected, f(1, 2));
         Assert.Equal(mode == CallbackErrorMode.Recover ? "callback" : null, seen?.Message);

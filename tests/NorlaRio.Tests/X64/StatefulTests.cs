@@ -165,6 +165,41 @@ public unsafe class StatefulTests
     }
 
     [Fact]
+    public void RefusedOverridesAndPushes_LeaveTheOverrideLayerAsItWas()
+    {
+        using var image = Build(out Layout l);
+        using var site = new ManagedAssemblyImmediate<int>((nint)image[l.AddFive], 1);
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => site.SetOverride("A", 200));
+        Assert.Equal(0, site.OverrideCount);
+        site.SetOverride("A", 7);
+        Assert.Throws<ArgumentOutOfRangeException>(() => site.SetOverride("A", 300));
+        Assert.Throws<ArgumentOutOfRangeException>(() => site.Push(400));
+        Assert.Equal(new[] { "A = 7 (priority 0)" }, site.DescribeOverrides());
+        site.Push(1);
+        Assert.Equal(7, site.Pop()); // the refused push left no token on the stack
+        Assert.Equal(17, image.Function<IntToInt>(l.AddFive)(10));
+    }
+
+    [Fact]
+    public void UnsignedSites_OnSignExtendedImmediatesStopAtTheSignedMaximum()
+    {
+        using var image = Build(out Layout l);
+        using var addFive = new ManagedAssemblyImmediate<uint>((nint)image[l.AddFive], 1);
+        byte[] before = Bytes(image, l.AddFive, 3);
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => addFive.SetOverride(this, 200u));
+        Assert.Equal(before, Bytes(image, l.AddFive, 3));
+        addFive.SetOverride(this, 127u);
+        Assert.Equal(137, image.Function<IntToInt>(l.AddFive)(10));
+
+        // A plain 32-bit field keeps the whole unsigned range.
+        using var getA = new ManagedAssemblyImmediate<uint>((nint)image[l.GetA], 1);
+        getA.SetValue(uint.MaxValue);
+        Assert.Equal(-1, image.Function<ReturnInt>(l.GetA)());
+    }
+
+    [Fact]
     public void MultiValue_WritesOneValueThroughEverySite()
     {
         using var image = Build(out Layout l);

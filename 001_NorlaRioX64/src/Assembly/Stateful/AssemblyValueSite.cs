@@ -152,12 +152,25 @@ public abstract class AssemblyValueSite<T> : IAssemblyValueSite<T> where T : unm
 
             // The existing entry keeps its sequence and reason, so updating a value does not make
             // it the most recent among ties.
+            T previous = existing is not null ? existing.Value : default;
             if (existing is not null)
                 existing.Value = value;
             else
                 _overrides.Add(new AssemblyValueOverride<T>(owner, value, priority, _sequence++, reason));
 
-            Reevaluate();
+            try
+            {
+                Reevaluate();
+            }
+            catch
+            {
+                // A refused value leaves the override layer as it was before the call.
+                if (existing is not null)
+                    existing.Value = previous;
+                else
+                    _overrides.RemoveAt(_overrides.Count - 1);
+                throw;
+            }
         }
 
         // The scope captures the owner and priority, not the override object. Disposing it removes
@@ -322,7 +335,17 @@ public abstract class AssemblyValueSite<T> : IAssemblyValueSite<T> where T : unm
             var token = new object();
             _legacyStack.Push(token);
             _overrides.Add(new AssemblyValueOverride<T>(token, value, 0, _sequence++, "Push"));
-            Reevaluate();
+            try
+            {
+                Reevaluate();
+            }
+            catch
+            {
+                // A refused value leaves the override layer and the stack as they were before the call.
+                _legacyStack.Pop();
+                _overrides.RemoveAt(_overrides.Count - 1);
+                throw;
+            }
         }
     }
 
@@ -438,16 +461,16 @@ public abstract class AssemblyValueSite<T> : IAssemblyValueSite<T> where T : unm
     /// or clip it, so out-of-range input would silently patch a different address. A 64-bit operand
     /// holds any <typeparamref name="T"/>, so it is never checked.
     /// </summary>
-    protected void EnsureFits(long value, int bits, string what)
+    protected void EnsureFits(long value, int bits, string what, bool signExtended = false)
     {
         // A 64-bit field holds any value of a type of at most eight bytes.
         if (bits >= 64)
             return;
 
         // The range follows the signedness of T. For 8 bits, a signed T allows -128..127 and an
-        // unsigned T allows 0..255.
+        // unsigned T allows 0..255 in a plain field, but only 0..127 in a field the CPU sign-extends.
         long minimum = IsSigned ? -(1L << (bits - 1)) : 0;
-        long maximum = IsSigned ? (1L << (bits - 1)) - 1 : bits == 64 ? long.MaxValue : (1L << bits) - 1;
+        long maximum = IsSigned || signExtended ? (1L << (bits - 1)) - 1 : bits == 64 ? long.MaxValue : (1L << bits) - 1;
 
         if (value < minimum || value > maximum)
             throw new ArgumentOutOfRangeException(nameof(value), value,

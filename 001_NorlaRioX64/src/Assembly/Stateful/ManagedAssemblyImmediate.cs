@@ -29,6 +29,7 @@ public sealed class ManagedAssemblyImmediate<T> : AssemblyValueSite<T> where T :
 {
     private readonly int _operand;
     private readonly int _encodedBits;
+    private readonly bool _signExtended;
 
     /// <param name="instructionAddress">Address of the instruction to change.</param>
     /// <param name="operand">Index of the immediate operand within the instruction.</param>
@@ -59,6 +60,7 @@ public sealed class ManagedAssemblyImmediate<T> : AssemblyValueSite<T> where T :
         // Sign-extended forms such as Immediate8to32 count as 8 bits. The range follows the one
         // byte stored in the instruction, not the width the operand takes at run time.
         _encodedBits = GetEncodedBits(kind);
+        _signExtended = kind is OpKind.Immediate8to16 or OpKind.Immediate8to32 or OpKind.Immediate8to64 or OpKind.Immediate32to64;
 
         // Zero means the operand is a register, a memory reference or anything else with no
         // constant field.
@@ -91,7 +93,7 @@ public sealed class ManagedAssemblyImmediate<T> : AssemblyValueSite<T> where T :
 
         // Run before touching the instruction: beyond this point Iced would mask or truncate, and the
         // patch would land on an address the caller never asked for.
-        EnsureFits(logical, _encodedBits, "immediate");
+        EnsureFits(logical, _encodedBits, "immediate", _signExtended);
 
         // Signed types go through Iced's signed overload, unsigned ones through the unsigned one.
         if (IsSigned)

@@ -16,10 +16,10 @@ public static class ContextStub
 {
   /// <summary>
   /// Guards the callback per <see cref="ContextHookOptions.ErrorMode"/>:
-  /// Throw — passes through as is, Recover — logs and calls <see cref="ContextHookOptions.RecoveryAction"/>,
-  /// Ignore — logs and returns the register values unchanged.
+  /// Throw — passes through as is, Recover — logs and calls <see cref="ContextHookOptions.RecoveryAction"/>
+  /// on the pre-callback registers, Ignore — logs and returns the register values unchanged.
   /// </summary>
-  public static ContextHookDelegate Guard(ContextHookDelegate callback, ContextHookOptions options, ulong hookAddress, ILogger logger, string? name = null)
+  public static unsafe ContextHookDelegate Guard(ContextHookDelegate callback, ContextHookOptions options, ulong hookAddress, ILogger logger, string? name = null)
   {
     // In Throw mode the callback is returned unwrapped, so its exceptions reach the caller without
     // being logged.
@@ -31,12 +31,15 @@ public static class ContextStub
     var recovery = options.RecoveryAction;
     return context =>
     {
+      // A copy taken before the callback, so a callback that throws leaves none of its writes behind.
+      var saved = *context.Pointer;
       try
       {
         callback(context);
       }
       catch (Exception exception)
       {
+        *context.Pointer = saved;
         logger.LogError(exception, "[{Name}] unhandled exception in context hook callback at 0x{HookAddress:X16}. Registers keep their pre-callback values.", displayName, hookAddress);
         // Recover without a RecoveryAction only logs, which is the same as Ignore.
         if (mode == CallbackErrorMode.Recover && recovery != null)
