@@ -163,7 +163,9 @@ public sealed class X64InlineHook : IHook, IDisposable
             length = (int)code.Length;
             if (length <= size)
             {
-                CodePatch.Write((ulong)block, code.GetBuffer().AsSpan(0, length));
+                // The pool is mapped read-write-execute, so the code is copied in without a
+                // protection change, as ExecutableCode does.
+                Marshal.Copy(code.GetBuffer(), 0, block, length);
                 return block;
             }
 
