@@ -165,10 +165,11 @@ public unsafe class StatefulTests
     }
 
     [Fact]
-    public void RefusedOverridesAndPushes_LeaveTheOverrideLayerAsItWas()
+    public void RefusedOverridesPushesAndSetValues_LeaveTheOverrideLayerAsItWas()
     {
         using var image = Build(out Layout l);
         using var site = new ManagedAssemblyImmediate<int>((nint)image[l.AddFive], 1);
+        IntToInt addFive = image.Function<IntToInt>(l.AddFive);
 
         Assert.Throws<ArgumentOutOfRangeException>(() => site.SetOverride("A", 200));
         Assert.Equal(0, site.OverrideCount);
@@ -178,7 +179,14 @@ public unsafe class StatefulTests
         Assert.Equal(new[] { "A = 7 (priority 0)" }, site.DescribeOverrides());
         site.Push(1);
         Assert.Equal(7, site.Pop()); // the refused push left no token on the stack
-        Assert.Equal(17, image.Function<IntToInt>(l.AddFive)(10));
+        Assert.Equal(17, addFive(10));
+
+        site.Push(2);
+        Assert.Throws<ArgumentOutOfRangeException>(() => site.SetValue(500));
+        Assert.Equal(12, addFive(10));
+        Assert.Equal(7, site.Pop()); // the push and A both outlived the refused SetValue
+        Assert.True(site.ClearOverrides("A"));
+        Assert.Equal(15, addFive(10));
     }
 
     [Fact]

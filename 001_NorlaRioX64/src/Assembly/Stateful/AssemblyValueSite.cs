@@ -184,10 +184,23 @@ public abstract class AssemblyValueSite<T> : IAssemblyValueSite<T> where T : unm
     {
         lock (_gate)
         {
-            // The whole override layer is replaced, pushes included, by this one override.
+            // The whole override layer is replaced, pushes included, by this one override. A
+            // refused value leaves the layer and the stack as they were before the call.
+            AssemblyValueOverride<T>[] overrides = _overrides.ToArray();
+            object[] stack = _legacyStack.ToArray();
             _overrides.Clear();
             _legacyStack.Clear();
-            SetOverride(AmbientOwner, value, reason: "SetValue");
+            try
+            {
+                SetOverride(AmbientOwner, value, reason: "SetValue");
+            }
+            catch
+            {
+                _overrides.AddRange(overrides);
+                for (int i = stack.Length - 1; i >= 0; i--)
+                    _legacyStack.Push(stack[i]);
+                throw;
+            }
         }
     }
 
