@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using Iced.Intel;
 using Microsoft.Extensions.Logging;
 using NorlaRio.Core.Logging;
@@ -17,6 +18,7 @@ namespace NorlaRio.Core.Memory
         private int currentPosition;
         private readonly ILogger? _logger;
         private MemoryProtectionScope? _protectionScope;
+        private MemoryHandle _pin;
         private bool _disposed;
 
         public OSMemoryCodeWriter(byte* data, int length, ILogger? logger = null)
@@ -34,24 +36,24 @@ namespace NorlaRio.Core.Memory
 
         private void SetReadPermissions()
         {
-            // If this fails, the error is only logged. The constructor does not throw, and later
-            // writes go to memory whatever its protection is.
+            // If this fails, the constructor throws, as a later write would fault on the page.
             if (!MemoryProtectionScope.TryAcquire((IntPtr)data, length, MemoryProtection.ExecuteReadWrite, out _protectionScope))
             {
                 _logger?.LogDebug("Error while setting write permissions!");
+                _pin.Dispose();
+                throw new InvalidOperationException($"Could not open 0x{(ulong)data:X16} for writing.");
             }
         }
 
-        public OSMemoryCodeWriter(ReadOnlySpan<byte> data, ILogger? logger = null)
+        /// <summary>Managed memory stays pinned until Dispose, so the GC cannot move it under the writer.</summary>
+        public OSMemoryCodeWriter(ReadOnlyMemory<byte> data, ILogger? logger = null)
         {
             this._logger = logger;
 
-            fixed(byte* ptr = &data.GetPinnableReference())
-            {
-                _logger?.CodeWriterCreated((ulong)ptr, data.Length);
+            _pin = data.Pin();
+            _logger?.CodeWriterCreated((ulong)_pin.Pointer, data.Length);
 
-                this.data = ptr;
-            }
+            this.data = (byte*)_pin.Pointer;
 
             length = data.Length;
 
@@ -98,6 +100,7 @@ namespace NorlaRio.Core.Memory
             {
                 _logger?.LogError(ex, "Error while restoring write permissions!");
             }
+            _pin.Dispose();
 
             _disposed = true;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using Iced.Intel;
 using Microsoft.Extensions.Logging;
 using NorlaRio.Core.Logging;
@@ -16,6 +17,7 @@ namespace NorlaRio.Core.Memory
 
         private int currentPosition;
         private readonly ILogger? _logger;
+        private MemoryHandle _pin;
 
         public RawMemoryCodeWriter(byte* data, int length, ILogger? logger = null)
         {
@@ -28,19 +30,20 @@ namespace NorlaRio.Core.Memory
             _logger?.CodeWriterCreated((ulong)data, length);
         }
 
-        public RawMemoryCodeWriter(ReadOnlySpan<byte> data, ILogger? logger = null)
+        /// <summary>Managed memory stays pinned until the writer is collected, so the GC cannot move it under the writer.</summary>
+        public RawMemoryCodeWriter(ReadOnlyMemory<byte> data, ILogger? logger = null)
         {
             this._logger = logger;
 
-            fixed (byte* ptr = &data.GetPinnableReference())
-            {
-                _logger?.CodeWriterCreated((ulong)ptr, data.Length);
+            _pin = data.Pin();
+            _logger?.CodeWriterCreated((ulong)_pin.Pointer, data.Length);
 
-                this.data = ptr;
-            }
+            this.data = (byte*)_pin.Pointer;
 
             length = data.Length;
         }
+
+        ~RawMemoryCodeWriter() => _pin.Dispose();
 
         public override void WriteByte(byte b)
         {

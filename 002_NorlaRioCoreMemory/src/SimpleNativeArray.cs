@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Runtime.CompilerServices;
 
 namespace NorlaRio.Core.Memory
@@ -13,16 +14,17 @@ namespace NorlaRio.Core.Memory
         private readonly int _byteLength;
         private readonly int _elements;
         private readonly bool _ownsMemory;
+        // Shared by every copy, so the pin is released once whichever copy is disposed.
+        private readonly StrongBox<MemoryHandle>? _pin;
 
-        public SimpleNativeArray(ReadOnlySpan<byte> memory, bool zeroMemory = false, bool ownsMemory = false)
+        /// <summary>Managed memory stays pinned until Dispose, so the GC cannot move it under the view.</summary>
+        public SimpleNativeArray(ReadOnlyMemory<byte> memory, bool zeroMemory = false, bool ownsMemory = false)
         {
             _ownsMemory = ownsMemory;
 
-            fixed(byte* ptr = &memory.GetPinnableReference())
-            {
-                _array = (T*)ptr;
-                _byteLength = memory.Length;
-            }
+            _pin = new StrongBox<MemoryHandle>(memory.Pin());
+            _array = (T*)_pin.Value.Pointer;
+            _byteLength = memory.Length;
 
             // Integer division drops trailing bytes. For example, 10 bytes viewed as int give 2
             // elements; the last 2 bytes are still zeroed but no accessor reaches them.
@@ -44,14 +46,16 @@ namespace NorlaRio.Core.Memory
 
         /// <summary>
         /// Frees nothing; with ownsMemory it only clears the bytes, and releasing the block stays
-        /// with the caller.
+        /// with the caller. A view made from managed memory releases its pin, and clears its bytes
+        /// only while it still holds the pin, so a second Dispose writes nothing.
         /// </summary>
         public void Dispose()
         {
-            if(_ownsMemory)
+            if(_ownsMemory && (_pin is null || _pin.Value.Pointer != null))
             {
                 ZeroMemory();
             }
+            _pin?.Value.Dispose();
         }
 
         private void InitializeArray(bool zeroMemory)

@@ -2,6 +2,7 @@ using System;
 using Microsoft.Extensions.Logging;
 using NorlaRio.X64.Assembly.Stateful;
 using NorlaRio.Core.Memory;
+using NorlaRio.Core.Platform;
 using System.Runtime.CompilerServices;
 
 namespace NorlaRio.X64.Memory;
@@ -88,7 +89,20 @@ public sealed class RVAMemoryValue<T> where T : unmanaged {
     /// </summary>
     public unsafe bool TryRead(out T value) {
         try {
-            value = *(T*)Address;
+            ulong address = Address;
+            // An access violation cannot be caught, so the mapping table is asked first: an
+            // unmapped range throws here, and a page without read access reports false.
+            foreach (var region in MemoryProtectionScope.CaptureRegions((IntPtr)(long)address, sizeof(T))) {
+                MemoryProtection protection = PlatformInfo.IsWindows
+                    ? MemoryProtectionConverter.FromWin32(region.NativeProtection)
+                    : MemoryProtectionConverter.FromPosix((int)region.NativeProtection);
+                if ((protection & (MemoryProtection.Read | MemoryProtection.WriteCopy)) == 0 || (protection & MemoryProtection.Guard) != 0) {
+                    value = default;
+                    return false;
+                }
+            }
+
+            value = *(T*)address;
             return true;
         } catch (Exception) {
             value = default;

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.MemoryMappedFiles;
 using Iced.Intel;
 using NorlaRio.Core.Memory;
 using NorlaRio.Core.Platform;
@@ -97,6 +99,28 @@ public class MemoryProtectionTests
         // The reader gives -1 past its length.
         decoder.Decode();
         Assert.Equal(DecoderError.NoMoreBytes, decoder.LastError);
+
+        // A managed array stays where the writer points while the heap is compacted.
+        var array = new byte[8];
+        using (var writer = new OSMemoryCodeWriter(array))
+        {
+            GC.Collect(2, GCCollectionMode.Forced, true, true);
+            Iced.Intel.Encoder.Create(64, writer).Encode(MovEax, 0);
+        }
+        Assert.Equal([0xB8, 0x78, 0x56, 0x34, 0x12, 0, 0, 0], array);
+
+        // A read-only file mapping cannot be opened for writing, so the writer is refused.
+        string path = Path.GetTempFileName();
+        File.WriteAllBytes(path, new byte[16]);
+        using (var file = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0, MemoryMappedFileAccess.Read))
+        using (var view = file.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read))
+        {
+            byte* mapped = null;
+            view.SafeMemoryMappedViewHandle.AcquirePointer(ref mapped);
+            Assert.Throws<InvalidOperationException>(() => new OSMemoryCodeWriter(mapped, 5));
+            view.SafeMemoryMappedViewHandle.ReleasePointer();
+        }
+        File.Delete(path);
     }
 
     [Fact]
@@ -109,5 +133,12 @@ public class MemoryProtectionTests
 
         Assert.Equal(3, writer.Written);
         Assert.Equal([0xB8, 0x78, 0x56, 0x00], new ReadOnlySpan<byte>(pages.Bytes, 4).ToArray());
+
+        // A managed array stays where the writer points while the heap is compacted.
+        var array = new byte[4];
+        writer = new RawMemoryCodeWriter(array);
+        GC.Collect(2, GCCollectionMode.Forced, true, true);
+        Iced.Intel.Encoder.Create(64, writer).Encode(MovEax, 0);
+        Assert.Equal([0xB8, 0x78, 0x56, 0x34], array);
     }
 }

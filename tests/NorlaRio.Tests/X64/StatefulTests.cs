@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Iced.Intel;
+using NorlaRio.Core.Memory;
+using NorlaRio.Tests.Core;
 using NorlaRio.X64.Assembly.Stateful;
 using NorlaRio.X64.Memory;
 using static Iced.Intel.AssemblerRegisters;
@@ -330,6 +332,13 @@ public unsafe class StatefulTests
         var unmapped = RVAMemoryValue<int>.FromAddress(0x10);
         Assert.False(unmapped.TryWrite(1));
         Assert.False(unmapped.TryRead(out _));
+        // A page that cannot be read, and an address that no mapping holds, report false too.
+        using (var pages = new PrivatePages())
+        {
+            pages.Protect(0, MemoryProtection.NoAccess);
+            Assert.False(RVAMemoryValue<int>.FromAddress((ulong)pages.Base).TryRead(out _));
+        }
+        Assert.False(RVAMemoryValue<int>.FromAddress(0xFFFF_8000_0000_0000).TryRead(out _));
         Assert.Throws<ArgumentOutOfRangeException>(() => RVAMemoryValue<int>.FromAddress(0));
         Assert.Throws<ArgumentNullException>(() => RVAMemoryValue<int>.From<int>(null!, 1));
         Assert.Throws<InvalidOperationException>(() => RVAMemoryValue<int>.From(rva, unchecked(0UL - 0x84)));

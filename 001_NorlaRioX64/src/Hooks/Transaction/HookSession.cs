@@ -98,9 +98,10 @@ public sealed class HookSession : IDisposable
         _logger.LogInformation("Committing {Descriptors} hooks from {Transactions} transactions against {Region}.", descriptors.Count, committing.Count, _region);
 
         var faulted = false;
+        CommitResult? result = null;
         try
         {
-            Result = HookCommitPipeline.Execute(_region, descriptors, Options, _loggerFactory, _logger, _hooks);
+            Result = result = HookCommitPipeline.Execute(_region, descriptors, Options, _loggerFactory, _logger, _hooks);
             return Result;
         }
         catch
@@ -121,8 +122,8 @@ public sealed class HookSession : IDisposable
                         transaction.HookSink.Add(descriptor.Hook);
                     }
                 }
-                // With no Result set, a placeholder carries the batch size and zero timings.
-                transaction.CompleteSessionCommit(Result ?? new CommitResult(Array.Empty<IHook>(), Array.Empty<Abstractions.Hooks.Transaction.HookFailure>(), descriptors.Count, 0, 0), faulted);
+                // When this batch set no result, a placeholder carries its size and zero timings.
+                transaction.CompleteSessionCommit(result ?? new CommitResult(Array.Empty<IHook>(), Array.Empty<Abstractions.Hooks.Transaction.HookFailure>(), descriptors.Count, 0, 0), faulted);
             }
         }
     }

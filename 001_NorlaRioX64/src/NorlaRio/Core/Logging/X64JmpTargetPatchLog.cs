@@ -9,10 +9,10 @@ namespace NorlaRio.Core.Logging {
         /// The source generator implements these partial methods. Each placeholder must match a
         /// parameter name, ignoring case, and event ids 28 to 34 identify these entries.
         /// </summary>
-        [LoggerMessage(EventId = 28, Level = LogLevel.Information, Message = "Retargeted {Encoding} jmp at 0x{JumpAddress} to 0x{NewTargetAddress}.")]
+        [LoggerMessage(EventId = 28, Level = LogLevel.Information, Message = "Retargeted {Encoding} jmp at 0x{JumpAddress:X16} to 0x{NewTargetAddress:X16}.")]
         public static partial void JmpTargetRetargeted(this ILogger logger, X64JmpTargetPatch.JmpEncoding encoding, ulong jumpAddress, ulong newTargetAddress);
 
-        [LoggerMessage(EventId = 29, Level = LogLevel.Information, Message = "Restored original bytes at 0x{JumpAddress}.")]
+        [LoggerMessage(EventId = 29, Level = LogLevel.Information, Message = "Restored original bytes at 0x{JumpAddress:X16}.")]
         public static partial void JmpTargetRestored(this ILogger logger, ulong jumpAddress);
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace NorlaRio.Core.Logging {
         /// An EB jmp is 2 bytes and an E9 jmp is 5, so the promotion needs 5 − 2 = 3 more bytes
         /// after the short jump.
         /// </summary>
-        [LoggerMessage(EventId = 34, Level = LogLevel.Information, Message = "Promoted EB short jmp at 0x{JumpAddress} to E9 near jmp (consumed 3 bytes of INT3 padding).")]
+        [LoggerMessage(EventId = 34, Level = LogLevel.Information, Message = "Promoted EB short jmp at 0x{JumpAddress:X16} to E9 near jmp (consumed 3 bytes of INT3 padding).")]
         public static partial void JmpTargetPromotedShortJmp(this ILogger logger, ulong jumpAddress);
     }
 }
