@@ -28,6 +28,9 @@ namespace NorlaRio.Core.Memory
             this.length = length;
 
             _logger?.CodeWriterCreated((ulong)data, length);
+
+            // Nothing is pinned here, so the finalizer has nothing to release.
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>Managed memory stays pinned until the writer is collected, so the GC cannot move it under the writer.</summary>
