@@ -1,10 +1,3 @@
-using NorlaRio.Core.Memory;
-using NorlaRio.X64.Assembly.Switches;
-using Iced.Intel;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.CompilerServices;
-using static System.Runtime.CompilerServices.Unsafe;
-
 namespace NorlaRio.X64.Assembly.Switches
 {
     /// <summary>
