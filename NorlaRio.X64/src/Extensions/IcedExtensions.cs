@@ -124,13 +124,13 @@ namespace NorlaRio.X64.Extensions
                     continue;
                 }
 
-                var full = instruction.Op0Register.GetFullRegister();
+                var fullRegister = instruction.Op0Register.GetFullRegister();
                 // The first replacement keeps the IP, so a branch to the original lands on it.
-                var address = Instruction.Create(Code.Mov_r64_imm64, full, instruction.IPRelativeMemoryAddress);
-                address.IP = instruction.IP;
-                asm.AddInstruction(address);
+                var loadAddress = Instruction.Create(Code.Mov_r64_imm64, fullRegister, instruction.IPRelativeMemoryAddress);
+                loadAddress.IP = instruction.IP;
+                asm.AddInstruction(loadAddress);
                 if (instruction.Code != Code.Lea_r64_m)
-                    asm.AddInstruction(Instruction.Create(instruction.Code, instruction.Op0Register, new MemoryOperand(full)));
+                    asm.AddInstruction(Instruction.Create(instruction.Code, instruction.Op0Register, new MemoryOperand(fullRegister)));
             }
         }
 

@@ -1,6 +1,4 @@
-using Iced.Intel;
 using System;
-using System.Runtime.CompilerServices;
 
 namespace NorlaRio.X64.Assembly.InstructionWalker
 {

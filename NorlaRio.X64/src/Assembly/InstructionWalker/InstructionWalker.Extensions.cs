@@ -1,7 +1,6 @@
 using Iced.Intel;
 using NorlaRio.X64.Memory.Scanners;
 using Microsoft.Extensions.Logging;
-using System;
 
 namespace NorlaRio.X64.Assembly.InstructionWalker
 {

@@ -1,5 +1,4 @@
 using Iced.Intel;
-using NorlaRio.X64.Assembly;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -151,7 +150,7 @@ namespace NorlaRio.X64.Assembly.InstructionWalker
         /// </summary>
         public bool TryWalk<T>(out T result) where T : unmanaged
         {
-            result = default!;
+            result = default;
 
             if (_config.WalkRules.Length == 0)
             {
@@ -199,7 +198,7 @@ namespace NorlaRio.X64.Assembly.InstructionWalker
 
         private bool TryWalkSingleRule<T>(InstructionWalkRule rule, out T result) where T : unmanaged
         {
-            result = default!;
+            result = default;
 
             while (TryAdvance(rule, out Instruction instruction))
             {
@@ -277,7 +276,7 @@ namespace NorlaRio.X64.Assembly.InstructionWalker
 
         private bool TryWalkMultiRule<T>(out T result) where T : unmanaged
         {
-            result = default!;
+            result = default;
 
             // The chain runs once until the walker is reset.
             if (_multiRuleWalkStarted) return false;
@@ -374,19 +373,19 @@ namespace NorlaRio.X64.Assembly.InstructionWalker
             if (rule.StartFrom == InstructionWalkerStartMode.End)
             {
                 // Locate the first Int3 (CC); fall back to the final instruction.
-                int intSlotIndex = instructions.Count - 1;
+                int int3Index = instructions.Count - 1;
                 for (int i = 0; i < instructions.Count; i++)
                 {
                     if (instructions[i].Code == Code.Int3)
                     {
-                        intSlotIndex = i;
+                        int3Index = i;
                         break;
                     }
                 }
 
                 // Clamped at 0 below but not above. Int3 at 10 with skip -20 starts at 0, while a
                 // positive skip can pass Count, which callers treat as no match.
-                return Math.Max(0, intSlotIndex + rule.InstructionSkip);
+                return Math.Max(0, int3Index + rule.InstructionSkip);
             }
 
             // In Begin mode a negative skip is clamped to 0.

@@ -98,8 +98,8 @@ public static class SwitchDispatchDecoder
         dispatch = null;
         error = null;
         Instruction jump = instructions[jumpIndex];
-        int target = GetGprFamily(jump.Op0Register);
-        if (target < 0)
+        int targetFamily = GetGprFamily(jump.Op0Register);
+        if (targetFamily < 0)
             return Fail("The indirect jump does not use a general-purpose register.", out error);
 
         int addIndex = PreviousMeaningful(instructions, jumpIndex - 1);
@@ -110,13 +110,13 @@ public static class SwitchDispatchDecoder
         if (add.Mnemonic != Mnemonic.Add
             || add.Op0Kind != OpKind.Register
             || add.Op1Kind != OpKind.Register
-            || GetGprFamily(add.Op0Register) != target)
+            || GetGprFamily(add.Op0Register) != targetFamily)
         {
             return Fail("The indirect jump is not preceded by a supported relative-target addition.", out error);
         }
 
-        int table = GetGprFamily(add.Op1Register);
-        if (table < 0)
+        int tableFamily = GetGprFamily(add.Op1Register);
+        if (tableFamily < 0)
             return Fail("The jump-table base is not held in a general-purpose register.", out error);
 
         int loadIndex = PreviousMeaningful(instructions, addIndex - 1);
@@ -131,8 +131,8 @@ public static class SwitchDispatchDecoder
         if ((!signedEntries && !unsignedEntries)
             || load.Op0Kind != OpKind.Register
             || load.Op1Kind != OpKind.Memory
-            || GetGprFamily(load.Op0Register) != target
-            || GetGprFamily(load.MemoryBase) != table
+            || GetGprFamily(load.Op0Register) != targetFamily
+            || GetGprFamily(load.MemoryBase) != tableFamily
             || load.MemoryIndex == Register.None
             || load.MemoryIndexScale != 4)
         {
@@ -155,7 +155,7 @@ public static class SwitchDispatchDecoder
                 && candidateMappingLoad.Op0Kind == OpKind.Register
                 && candidateMappingLoad.Op1Kind == OpKind.Memory
                 && GetGprFamily(candidateMappingLoad.Op0Register) == selectorFamily
-                && GetGprFamily(candidateMappingLoad.MemoryBase) == table
+                && GetGprFamily(candidateMappingLoad.MemoryBase) == tableFamily
                 && candidateMappingLoad.MemoryIndex != Register.None
                 && candidateMappingLoad.MemoryIndexScale == 1)
             {
@@ -171,7 +171,7 @@ public static class SwitchDispatchDecoder
 
         // The search starts below the load or MOVZX and skips NOPs without counting them. It fails
         // at once when nothing precedes.
-        if (!TryFindRipRelativeBase(instructions, boundsIndex, table, options.MaximumLookbackInstructions, out ulong tableAddress))
+        if (!TryFindRipRelativeBase(instructions, boundsIndex, tableFamily, options.MaximumLookbackInstructions, out ulong entryBaseAddress))
             return Fail("The relative jump-table base was not established by a nearby RIP-relative LEA.", out error);
 
         if (!TryFindBounds(instructions, boundsIndex, selectorFamily, options.MaximumLookbackInstructions,
@@ -185,16 +185,16 @@ public static class SwitchDispatchDecoder
 
         // Displacements are offsets from the LEA base. Example: base 0x140000000 and displacement
         // 0x2A10 put the first entry at 0x140002A10.
-        ulong tableOperandAddress = tableAddress + (ulong)load.MemoryDisplacement64;
+        ulong tableAddress = entryBaseAddress + load.MemoryDisplacement64;
         ulong? mappingAddress = byteMapped
-            ? tableAddress + (ulong)mappingLoad.MemoryDisplacement64
+            ? entryBaseAddress + mappingLoad.MemoryDisplacement64
             : null;
 
         var resolvedCases = new List<KeyValuePair<long, ulong>>(caseCount);
         for (int caseOffset = 0; caseOffset < caseCount; caseOffset++)
         {
             // Without a mapping, the selector index is the entry index.
-            int entryOffset = caseOffset;
+            int entryIndex = caseOffset;
             if (mappingAddress is not null)
             {
                 if (!TryAddUnsigned(mappingAddress.Value, (ulong)caseOffset, out ulong mappingOperandAddress)
@@ -205,22 +205,22 @@ public static class SwitchDispatchDecoder
 
                 // Several selectors may map to the same entry. Example: mapping byte 3 reads the
                 // entry at table + 12.
-                entryOffset = normalizedEntry;
+                entryIndex = normalizedEntry;
             }
 
-            ulong tableEntryOffset = (ulong)entryOffset * 4UL;
-            if (!TryAddUnsigned(tableOperandAddress, tableEntryOffset, out ulong entryAddress)
+            ulong tableEntryOffset = (ulong)entryIndex * 4UL;
+            if (!TryAddUnsigned(tableAddress, tableEntryOffset, out ulong entryAddress)
                 || !TryReadUInt32(region, entryAddress, out uint rawEntry))
             {
-                return Fail($"Jump-table entry {entryOffset} lies outside the scan region.", out error);
+                return Fail($"Jump-table entry {entryIndex} lies outside the scan region.", out error);
             }
 
             // Each target is the entry added to the LEA base, not to the table address.
-            if (!TryResolveTarget(tableAddress, rawEntry, signedEntries, out ulong targetAddress))
-                return Fail($"Jump-table entry {entryOffset} overflows the virtual-address range.", out error);
+            if (!TryResolveTarget(entryBaseAddress, rawEntry, signedEntries, out ulong targetAddress))
+                return Fail($"Jump-table entry {entryIndex} overflows the virtual-address range.", out error);
 
             if (!Contains(region, targetAddress, 1))
-                return Fail($"Jump-table entry {entryOffset} resolves outside the scan region to 0x{targetAddress:X16}.", out error);
+                return Fail($"Jump-table entry {entryIndex} resolves outside the scan region to 0x{targetAddress:X16}.", out error);
 
             // Rejects a selector value that would exceed Int64.
             if (minimumCaseValue > long.MaxValue - caseOffset)
@@ -259,8 +259,8 @@ public static class SwitchDispatchDecoder
             minimumCaseValue,
             checked(minimumCaseValue + caseCount - 1),
             defaultTargetAddress,
-            tableOperandAddress,
             tableAddress,
+            entryBaseAddress,
             mappingAddress,
             byteMapped ? SwitchTableLayout.ByteMapped : SwitchTableLayout.Direct,
             signedEntries ? SwitchTableEntryEncoding.SignedRelative32 : SwitchTableEntryEncoding.UnsignedRelative32,

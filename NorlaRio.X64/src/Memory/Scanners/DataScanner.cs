@@ -243,9 +243,9 @@ public sealed class DataScanner {
 
             // FindFirst reports a position within the slice, so from is added back to get a region
             // offset.
-            long absRel = from + rel;
-            results.Add(_region.ToAddress(absRel) + (ulong)offset);
-            from = (int)absRel + 1; // overlapping matches are allowed; advance one byte
+            long regionOffset = from + rel;
+            results.Add(_region.ToAddress(regionOffset) + (ulong)offset);
+            from = (int)regionOffset + 1; // overlapping matches are allowed; advance one byte
         }
 
         _logger.LogDebug("Pattern matched {Count} times: {Pattern}", results.Count, pattern);
