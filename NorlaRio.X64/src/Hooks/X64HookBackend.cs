@@ -13,7 +13,7 @@ namespace NorlaRio.X64.Hooks;
 /// </summary>
 public sealed class X64HookBackend : IHookBackend
 {
-    private const int DetourHookSize = 14;
+    private const int DetourHookSize = X64InlineHook.AbsoluteJumpSize;
 
     private X64HookBackend()
     {

@@ -18,7 +18,7 @@ public sealed record ContextHookOptions
   /// <summary>
   /// Size of the hook patch in bytes (default 14 for absolute jump).
   /// </summary>
-  public int HookSize { get; init; } = 14;
+  public int HookSize { get; init; } = X64InlineHook.AbsoluteJumpSize;
 
   /// <summary>
   /// Optional instruction processor:

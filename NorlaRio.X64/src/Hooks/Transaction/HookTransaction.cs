@@ -45,7 +45,7 @@ public sealed class HookTransaction : IDisposable
     /// <summary>The hooks this transaction installed; a session adds its share after a batch commit.</summary>
     internal List<IHook> HookSink { get; } = new();
 
-    public HookHandle<X64InlineHook> Inline(string name, HookTarget target, InlineHookGenerator generator, int hookSize = 14)
+    public HookHandle<X64InlineHook> Inline(string name, HookTarget target, InlineHookGenerator generator, int hookSize = X64InlineHook.AbsoluteJumpSize)
     {
         var handle = new HookHandle<X64InlineHook>(name);
         return Register(new InlineDescriptor(name, target, handle, generator, hookSize), handle);
