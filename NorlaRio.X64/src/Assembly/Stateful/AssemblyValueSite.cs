@@ -21,7 +21,7 @@ namespace NorlaRio.X64.Assembly.Stateful;
 /// Every other instruction around the site is left untouched.
 /// </para>
 /// <para>
-/// Owners may stack. Each owner identifies itself with an arbitrary object <see cref="SetOverride"/>.
+/// Owners may stack. Each owner identifies itself with an arbitrary object passed to <see cref="SetOverride"/>.
 /// The value currently written to the instruction is the one with the highest priority, ties broken in
 /// favour of the most recent. Disposing an override restores whatever it uncovered.
 /// </para>

@@ -13,7 +13,7 @@ namespace NorlaRio.X64.Assembly.Stateful;
 /// <para>
 /// The caller names the instruction site by address and, optionally, the operand index; the instruction
 /// is decoded once. Disposing the site restores the pristine bytes. Owners, priorities and the
-/// «Push»/«Pop» stack work as described on <see cref="AssemblyValueSite{T}"/>.
+/// <see cref="AssemblyValueSite{T}.Push"/>/<see cref="AssemblyValueSite{T}.Pop"/> stack work as described on <see cref="AssemblyValueSite{T}"/>.
 /// </para>
 /// <para>
 /// <typeparamref name="T"/> is an ordinary unmanaged value type — <c>int</c>, <c>uint</c>,
@@ -92,7 +92,7 @@ public sealed class ManagedAssemblyImmediate<T> : AssemblyValueSite<T> where T :
         long logical = ToLogical(value) + ConstantValueOffset;
 
         // Run before touching the instruction: beyond this point Iced would mask or truncate, and the
-        // patch would land on an address the caller never asked for.
+        // patch would write a value the caller never asked for.
         EnsureFits(logical, _encodedBits, "immediate", _signExtended);
 
         // Signed types go through Iced's signed overload, unsigned ones through the unsigned one.
