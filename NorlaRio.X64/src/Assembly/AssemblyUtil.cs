@@ -178,7 +178,7 @@ public static class AssemblyUtil
         if (decoder.LastError != DecoderError.None || instruction.IsInvalid) return false;
         // Offsets must come from the same decoder right after Decode, since they describe the last
         // decoded instruction.
-        offsets = decoder.GetConstantOffsets(ref instruction);
+        offsets = decoder.GetConstantOffsets(in instruction);
         return true;
     }
 }

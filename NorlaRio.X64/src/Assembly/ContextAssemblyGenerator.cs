@@ -48,12 +48,12 @@ internal static class ContextAssemblyGenerator
     {
         // The red zone is stepped over first, so the stub never overwrites data the hooked code
         // keeps below RSP.
-        int redZone = NorlaRio.Core.Platform.PlatformInfo.RedZoneSize;
+        int redZone = PlatformInfo.RedZoneSize;
         // The Windows x64 convention requires 32 bytes of home space above the return address for
         // the callee.
-        int winShadow = NorlaRio.Core.Platform.PlatformInfo.IsWindows ? 32 : 0;
+        int winShadow = PlatformInfo.IsWindows ? 32 : 0;
         // The first integer argument goes in RCX on Windows and RDI elsewhere.
-        AssemblerRegister64 ctxReg = NorlaRio.Core.Platform.PlatformInfo.IsWindows ? rcx : rdi;
+        AssemblerRegister64 ctxReg = PlatformInfo.IsWindows ? rcx : rdi;
 
         // lea moves RSP without touching the flags, which are saved only further down.
         if (redZone != 0) asm.lea(rsp, __[rsp - redZone]);

@@ -13,7 +13,7 @@ public sealed class ExecutableFunction : ExecutableCode
     /// Bitness and buildIsAbsolute are fixed here; callers only supply the build and configure
     /// steps.
     /// </summary>
-    private ExecutableFunction(Action<Assembler, ExecutableCodeLayout> build, Action<ExecutableCodeLayout> configure)
+    private ExecutableFunction(Action<Assembler, ExecutableCodeLayout> build, Action<ExecutableCodeLayout>? configure)
         : base(Bitness, buildIsAbsolute: false, build, configure) { }
 
     /// <summary>

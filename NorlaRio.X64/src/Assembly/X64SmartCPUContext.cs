@@ -36,7 +36,7 @@ public unsafe struct X64SmartCPUContext
     public readonly T* GetStackPtr<T>(int offsetBytes) where T : unmanaged
     {
         // The signed add lets a negative offsetBytes address memory below RSP.
-        return (T*)(void*)((long)this.RSP + offsetBytes);
+        return (T*)((long)RSP + offsetBytes);
     }
 
     public readonly T* GetFastCallStackArg<T>(int index) where T : unmanaged

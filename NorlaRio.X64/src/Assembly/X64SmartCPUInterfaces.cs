@@ -1,14 +1,8 @@
 using Iced.Intel;
 using NorlaRio.Core.Memory;
-using NorlaRio.X64.Assembly.Stateful;
-using NorlaRio.X64.Assembly.Switches;
-using NorlaRio.X64.Hooks;
-using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using static System.Runtime.CompilerServices.Unsafe;
 
 namespace NorlaRio.X64.Assembly
 {
@@ -286,7 +280,7 @@ namespace NorlaRio.X64.Assembly.Stateful
         /// Pops one LIFO state and applies the previous patch state.
         /// </summary>
         /// <returns>Value after the pop.</returns>
-        T Pop();
+        new T Pop();
 
         /// <summary>
         /// Raised after the resolved value changes.

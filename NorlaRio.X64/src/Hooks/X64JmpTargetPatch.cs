@@ -238,7 +238,7 @@ public sealed partial class X64JmpTargetPatch : IDisposable
         Marshal.Copy((IntPtr)(long)_snapshotAddress, _originalBytes, 0, size);
     }
 
-    private unsafe void WriteShortOrPromote(ulong target)
+    private void WriteShortOrPromote(ulong target)
     {
         // Displacement is measured from the end of the two-byte instruction. For example, a jump
         // at 0x2000 aiming at 0x2082 gives 0x2082 - 0x2002 = 128, one past sbyte.MaxValue, so the
@@ -246,8 +246,8 @@ public sealed partial class X64JmpTargetPatch : IDisposable
         long displacement = (long)target - ((long)_jumpAddress + ShortJumpSize);
         if (displacement is >= sbyte.MinValue and <= sbyte.MaxValue)
         {
-            byte[] patched = { 0xEB, unchecked((byte)(sbyte)displacement) };
-            CodePatch.Write(_jumpAddress, new ReadOnlySpan<byte>(patched));
+            byte[] patched = { 0xEB, unchecked((byte)displacement) };
+            CodePatch.Write(_jumpAddress, patched);
             return;
         }
 

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Extensions.Logging;
 using NorlaRio.X64.Assembly.Stateful;
 using NorlaRio.Core.Memory;
 using NorlaRio.Core.Platform;
@@ -116,10 +115,8 @@ public sealed class RVAMemoryValue<T> where T : unmanaged {
     /// </summary>
     public unsafe bool TryWrite(T value) {
         try {
-            T captured = value;
-            // The value is copied into a local so its address can be taken. The span covers
-            // exactly sizeof(T) bytes, for example 4 for int.
-            ReadOnlySpan<byte> image = new((void*)&captured, Unsafe.SizeOf<T>());
+            // The span covers exactly sizeof(T) bytes, for example 4 for int.
+            ReadOnlySpan<byte> image = new(&value, Unsafe.SizeOf<T>());
             CodePatch.Write(Address, image);
             return true;
         } catch (Exception) {
@@ -127,7 +124,7 @@ public sealed class RVAMemoryValue<T> where T : unmanaged {
         }
     }
 
-    /// <summary>Zero-extends a small reference type into a 64-bit value without a cast syntax.</summary>
+    /// <summary>Zero-extends a small unmanaged value into a 64-bit value without a cast syntax.</summary>
     /// <typeparam name="TRva">The unmanaged type being read from the module reference site.</typeparam>
     /// <param name="value">The decoded module-relative displacement or immediate.</param>
     /// <returns>The value represented as a <see cref="ulong"/>.</returns>

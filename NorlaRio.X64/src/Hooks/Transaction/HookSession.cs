@@ -91,7 +91,7 @@ public sealed class HookSession : IDisposable
         {
             _logger.LogInformation("Nothing to commit: no transaction has pending registrations.");
             // An empty commit still replaces Result, with zero counts and timings.
-            Result = new CommitResult(Array.Empty<IHook>(), Array.Empty<Abstractions.Hooks.Transaction.HookFailure>(), 0, 0, 0);
+            Result = new CommitResult(Array.Empty<IHook>(), Array.Empty<HookFailure>(), 0, 0, 0);
             return Result;
         }
 
@@ -123,7 +123,7 @@ public sealed class HookSession : IDisposable
                     }
                 }
                 // When this batch set no result, a placeholder carries its size and zero timings.
-                transaction.CompleteSessionCommit(result ?? new CommitResult(Array.Empty<IHook>(), Array.Empty<Abstractions.Hooks.Transaction.HookFailure>(), descriptors.Count, 0, 0), faulted);
+                transaction.CompleteSessionCommit(result ?? new CommitResult(Array.Empty<IHook>(), Array.Empty<HookFailure>(), descriptors.Count, 0, 0), faulted);
             }
         }
     }

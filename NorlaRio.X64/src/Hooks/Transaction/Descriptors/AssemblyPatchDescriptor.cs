@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Extensions.Logging;
 using NorlaRio.Abstractions.Hooks;
 using NorlaRio.Abstractions.Hooks.Transaction;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Extensions.Logging;
 using NorlaRio.Abstractions.Hooks;
 using NorlaRio.Abstractions.Hooks.Transaction;
 using NorlaRio.X64.Assembly;

@@ -1,6 +1,4 @@
-#nullable enable
 using Microsoft.Extensions.Logging;
-using System.Linq;
 
 namespace NorlaRio.Core.Logging;
 
