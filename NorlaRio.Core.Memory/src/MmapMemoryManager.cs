@@ -14,7 +14,7 @@ namespace NorlaRio.Core.Memory
         /// Lazy&lt;T&gt; defaults to thread-safe creation, so the shared 4 MB pool is built once on
         /// first access to Instance, with no logger.
         /// </summary>
-        private static readonly Lazy<MmapMemoryManager> lazy = new(() => new MmapMemoryManager(DefaultPoolSize, null));
+        private static readonly Lazy<MmapMemoryManager> LazyInstance = new(() => new MmapMemoryManager(DefaultPoolSize, null));
 
         private sealed class MemoryBlock
         {
@@ -39,7 +39,7 @@ namespace NorlaRio.Core.Memory
 
         private bool _disposed;
 
-        public static MmapMemoryManager Instance => lazy.Value;
+        public static MmapMemoryManager Instance => LazyInstance.Value;
 
         ~MmapMemoryManager()
         {

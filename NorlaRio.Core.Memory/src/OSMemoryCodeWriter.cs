@@ -31,10 +31,10 @@ namespace NorlaRio.Core.Memory
 
             _logger?.CodeWriterCreated((ulong)data, length);
 
-            SetReadPermissions();
+            AcquireWritePermissions();
         }
 
-        private void SetReadPermissions()
+        private void AcquireWritePermissions()
         {
             // If this fails, the constructor throws, as a later write would fault on the page.
             if (!MemoryProtectionScope.TryAcquire((IntPtr)data, length, MemoryProtection.ExecuteReadWrite, out _protectionScope))
@@ -57,7 +57,7 @@ namespace NorlaRio.Core.Memory
 
             length = data.Length;
 
-            SetReadPermissions();
+            AcquireWritePermissions();
         }
 
         public override void WriteByte(byte b)

@@ -134,10 +134,9 @@ public class ManagedDictionary<TKey, TValue>
         }
 
         // Reconstruct the stack with the new base at the bottom
-        Stack<TValue> reversed = stack;
         // ToArray lists top first. For example, base B under O1 and O2 gives [O2, O1, B], and
         // indexes 1..0 push O1 and then O2 back onto the new base.
-        TValue[] currentValues = reversed.ToArray();
+        TValue[] currentValues = stack.ToArray();
 
         stack.Clear();
         stack.Push(value);

@@ -21,7 +21,7 @@ public class ManagedValue<T> where T : struct
                 return _stack.Peek();
             }
 
-            return _defaultValue;
+            return _originalValue;
         }
     }
 
@@ -30,17 +30,17 @@ public class ManagedValue<T> where T : struct
     /// one entry.
     /// </summary>
     private readonly Stack<T> _stack = new();
-    private readonly T _defaultValue;
+    private readonly T _originalValue;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ManagedValue{T}"/> class.
     /// </summary>
     /// <param name="initialValue">The initial value.</param>
-    public ManagedValue(T initialValue = default!)
+    public ManagedValue(T initialValue = default)
     {
         // Kept apart from the stack, so ResetToOriginal returns here even after SetBase or
         // SetValue has replaced the base.
-        _defaultValue = initialValue;
+        _originalValue = initialValue;
         _stack.Push(initialValue);
     }
 
@@ -94,10 +94,9 @@ public class ManagedValue<T> where T : struct
     /// <param name="value">The new persistent base value.</param>
     public void SetBase(T value)
     {
-        Stack<T> reversed = _stack;
         // ToArray lists top first. For example, [O2, O1, B] means indexes 1..0 push O1 and then O2
         // onto the new base.
-        T[] items = reversed.ToArray();
+        T[] items = _stack.ToArray();
 
         _stack.Clear();
         _stack.Push(value);
@@ -116,12 +115,11 @@ public class ManagedValue<T> where T : struct
     /// </summary>
     public T GetBase()
     {
-        Stack<T> reversed = _stack;
-        T[] items = reversed.ToArray();
+        T[] items = _stack.ToArray();
 
         if (items.Length == 0)
         {
-            return _defaultValue;
+            return _originalValue;
         }
 
         // The last element is the bottom of the stack, which is the base.
@@ -145,7 +143,7 @@ public class ManagedValue<T> where T : struct
     public void ResetToOriginal()
     {
         _stack.Clear();
-        _stack.Push(_defaultValue);
+        _stack.Push(_originalValue);
     }
 
     /// <summary>

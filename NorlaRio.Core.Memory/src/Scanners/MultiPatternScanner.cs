@@ -500,18 +500,18 @@ public static class MultiPatternScanner
             }
 
             CompiledPattern pattern = index.Patterns[patternIndex];
-            int start2 = at - pattern.AnchorIndex;
+            int patternStart = at - pattern.AnchorIndex;
 
             // Patterns sharing a bucket can have different AnchorIndex values, so bounds are
             // checked per pattern. A start before the chunk is allowed.
-            if (start2 < 0 || pattern.Length > length - start2)
+            if (patternStart < 0 || pattern.Length > length - patternStart)
             {
                 continue; // match would run outside the haystack
             }
 
-            if (pattern.MatchesAtUnchecked(haystack + start2))
+            if (pattern.MatchesAtUnchecked(haystack + patternStart))
             {
-                results[patternIndex] = start2;
+                results[patternIndex] = patternStart;
                 // Once every slot is resolved, the whole sweep of this results array stops.
                 if (--remaining == 0)
                 {
