@@ -42,7 +42,7 @@ internal static class MemoryProtectionConverter
     public static MemoryProtection FromWin32(uint win32Protect)
     {
         // Only the low byte holds the base protection; modifier bits sit above it. An unknown base
-        // value reads back as NoAccess, so 0x40000020 becomes ExecuteRead | ControlFlowGuard.
+        // value reads back as NoAccess. Example: 0x40000020 becomes ExecuteRead | ControlFlowGuard.
         var protection = (win32Protect & 0xFFu) switch
         {
             0x01u => MemoryProtection.NoAccess,
@@ -68,8 +68,8 @@ internal static class MemoryProtectionConverter
     }
 
     /// <summary>
-    /// Guard, NoCache, WriteCombine and ControlFlowGuard are not tested here, so they have no POSIX
-    /// equivalent and are dropped.
+    /// Guard, NoCache, WriteCombine and ControlFlowGuard have no POSIX equivalent, so they are not
+    /// tested here and are dropped.
     /// </summary>
     public static int ToPosix(MemoryProtection protection)
     {

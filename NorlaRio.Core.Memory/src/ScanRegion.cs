@@ -100,7 +100,8 @@ namespace NorlaRio.Core.Memory
                 throw new BadImageFormatException("Module has no PE signature.");
             }
 
-            // SizeOfImage lives in the optional header, which follows the 24 byte file header.
+            // SizeOfImage lives in the optional header, which follows the 4-byte signature and the
+            // 20-byte file header.
             int sizeOfImage = *(int*)(peHeader + 24 + 0x38);
 
             if(sizeOfImage <= 0)
