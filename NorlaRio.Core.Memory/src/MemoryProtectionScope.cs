@@ -162,9 +162,8 @@ internal sealed class MemoryProtectionScope : IDisposable
     {
         if (PlatformInfo.IsWindows)
         {
-            var previous = default(NativeMethods.Win32MemoryPermissions);
             return WindowsMemoryMethods.VirtualProtect((IntPtr)(long)region.Address, (UIntPtr)region.Length,
-                (NativeMethods.Win32MemoryPermissions)nativeProtection, out previous);
+                (NativeMethods.Win32MemoryPermissions)nativeProtection, out _);
         }
 
         return PosixNativeMethods.Protect((IntPtr)(long)region.Address, (UIntPtr)region.Length, (int)nativeProtection);

@@ -71,7 +71,7 @@ public class ManagedNativeArray<T> : IDisposable where T : unmanaged
     {
         if (index < 0 || index >= Length)
         {
-            return default!;
+            return default;
         }
 
         // This reads memory, not the stack top, so it also reflects writes made through AsSpan or
@@ -132,7 +132,7 @@ public class ManagedNativeArray<T> : IDisposable where T : unmanaged
     {
         if (index < 0 || index >= Length)
         {
-            return default!;
+            return default;
         }
 
         // The base is never popped. An untracked or base-only index returns the live memory value.

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using NorlaRio.Core.Memory;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 
 namespace NorlaRio.Core.Memory.Scanners;

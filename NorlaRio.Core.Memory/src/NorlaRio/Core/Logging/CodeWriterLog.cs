@@ -1,4 +1,3 @@
-using System;
 using Microsoft.Extensions.Logging;
 
 namespace NorlaRio.Core.Logging;
@@ -13,11 +12,11 @@ public static partial class CodeWriterLog
         Level = LogLevel.Information,
         Message = "Creating with target {Address:X16}, length={Length}",
         EventId = 12)]
-    public static partial void CodeWriterCreated(this ILogger logger, UInt64 address, Int32 length);
+    public static partial void CodeWriterCreated(this ILogger logger, ulong address, int length);
 
     [LoggerMessage(
         Level = LogLevel.Debug,
         Message = "Written byte {ByteValue} to {Position}/{Length} at {Address:X16}",
         EventId = 13)]
-    public static partial void CodeWriterWriteByte(this ILogger logger, Byte byteValue, Int32 position, Int32 length, UInt64 address);
+    public static partial void CodeWriterWriteByte(this ILogger logger, byte byteValue, int position, int length, ulong address);
 }
