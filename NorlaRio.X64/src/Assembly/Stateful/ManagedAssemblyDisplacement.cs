@@ -12,7 +12,7 @@ namespace NorlaRio.X64.Assembly.Stateful;
 /// <remarks>
 /// <para>
 /// The caller names the instruction site by address and, optionally, the operand index. Owners, priorities
-/// and the <see cref="AssemblyValueSite{T}.Push"/>/<see cref="AssemblyValueSite{T}.Pop"/> stack work as described on <see cref="AssemblyValueSite{T}"/>.
+/// and the Push/Pop stack work as described on <see cref="AssemblyValueSite{T}"/>.
 /// </para>
 /// <para>
 /// For an operand that is not RIP-relative the displacement is checked against the width of its field,

@@ -13,7 +13,7 @@ namespace NorlaRio.X64.Assembly.Stateful;
 /// <para>
 /// The caller names the instruction site by address and, optionally, the operand index; the instruction
 /// is decoded once. Disposing the site restores the pristine bytes. Owners, priorities and the
-/// <see cref="AssemblyValueSite{T}.Push"/>/<see cref="AssemblyValueSite{T}.Pop"/> stack work as described on <see cref="AssemblyValueSite{T}"/>.
+/// Push/Pop stack work as described on <see cref="AssemblyValueSite{T}"/>.
 /// </para>
 /// <para>
 /// <typeparamref name="T"/> is an ordinary unmanaged value type — <c>int</c>, <c>uint</c>,
